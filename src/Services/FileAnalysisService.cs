@@ -237,7 +237,8 @@ public class FileAnalysisService
             sb.AppendLine();
 
             // Try to get goal state
-            var goalResult = await GetGoalAtAsync(filePath, sorry.Line, ct);
+            // The goal at a sorry is the state after the line before it.
+            var goalResult = await GetGoalAtAsync(filePath, sorry.Line - 1, ct);
             if (goalResult.Success && goalResult.Goals.Count > 0)
             {
                 sb.AppendLine("**Goal State**:");
@@ -1112,7 +1113,7 @@ open Lean Meta in
             return new FillSorryResult(false, null, new List<TacticAttempt>(), null, $"Line {line} out of range (file has {content.Length} lines)");
 
         // Get goal state first
-        var goalState = await GetGoalAtAsync(filePath, line, ct);
+        var goalState = await GetGoalAtAsync(filePath, line - 1, ct);
 
         // Ordered by likelihood of success on competition problems
         // Modern Mathlib: simp_all can finish trivial goals, so it's listed first
@@ -1365,7 +1366,7 @@ example : {goal} := by
             var steps = new List<SimpStep>();
             // Each trace line "[Meta.Tactic.simp...] before => after" becomes one step. The
             // "lemma" is just the first dotted identifier in the before text.
-            var tracePattern = @"\[Meta\.Tactic\.simp[^\]]*\]\s*(.+?)\s*=>\s*(.+?)(?=\n|$)";
+            var tracePattern = @"\[Meta\.Tactic\.simp[^\]]*\]\s*(.+?)\s*==>\s*(.+?)(?=\n|$)";
             
             foreach (Match match in Regex.Matches(output, tracePattern))
             {
