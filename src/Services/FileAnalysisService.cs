@@ -457,7 +457,7 @@ public class FileAnalysisService
         // Name : type pairs run until the next "name :" line, a ⊢, or the end. "h1 : P" gives
         // ("h1", "P"). This is applied to the whole output, so lines of the form "word : text" in
         // error messages are collected too.
-        var hypPattern = @"(\w+)\s*:\s*(.+?)(?=\n\w+\s*:|⊢|$)";
+        var hypPattern = @"(\w+)\s*:\s*(.+?)(?=\n\w+\s*:|\s*⊢|$)";
 
         var goalMatches = Regex.Matches(output, goalPattern);
         var index = 0;
@@ -1646,7 +1646,7 @@ example : {goal} := by
             // Parse #print axioms output
             // Format: 'theorem_name' depends on axioms: [axiom1, axiom2, ...]
             // The output can span multiple lines, so we need to handle that
-            var axiomPattern = @"'([^']+)'\s+depends on axioms?:\s*\[(.*?)\]";
+            var axiomPattern = @"'(\S+?)'\s+depends on axioms?:\s*\[(.*?)\]";
             
             foreach (Match match in Regex.Matches(output, axiomPattern, RegexOptions.Singleline))
             {
