@@ -83,10 +83,9 @@ internal static class TestEnvironment
     }
 
     /// <summary>
-    /// The services joined as Program joins them, with the licence service on the given handler.
+    /// The services joined as Program joins them, with a licence service that was never checked.
     /// </summary>
-    public static LeanTools CreateTools(FakeKeygenHandler? handler = null) =>
-        CreateTools(CreateLicenseService(handler ?? new FakeKeygenHandler()));
+    public static LeanTools CreateTools() => CreateTools(CreateLicenseService(new FakeKeygenHandler()));
 
     public static LeanTools CreateTools(LicenseService licenseService)
     {
