@@ -58,16 +58,17 @@ public class FileAnalysisService
         // Find project root
         var projectRoot = FindLakeProject(filePath);
         string rawOutput;
+        // A run that failed without a parsable error (a timeout, or Lean or lake not started)
+        // is no pass.
+        bool ran;
 
         if (projectRoot != null)
         {
-            var (_, result) = await RunLakeEnvLeanAsync(filePath, projectRoot, ct);
-            rawOutput = result;
+            (ran, rawOutput) = await RunLakeEnvLeanAsync(filePath, projectRoot, ct);
         }
         else
         {
-            var (_, result) = await RunLeanAsync(filePath, ct);
-            rawOutput = result;
+            (ran, rawOutput) = await RunLeanAsync(filePath, ct);
         }
 
         stopwatch.Stop();
@@ -76,7 +77,7 @@ public class FileAnalysisService
         var sorries = await FindSorriesInFileAsync(filePath, ct);
 
         return new FileCheckResult(
-            Success: errors.Count == 0,
+            Success: ran && errors.Count == 0,
             FilePath: filePath,
             Errors: errors,
             Warnings: warnings,
@@ -237,8 +238,7 @@ public class FileAnalysisService
             sb.AppendLine();
 
             // Try to get goal state
-            // The goal at a sorry is the state after the line before it.
-            var goalResult = await GetGoalAtAsync(filePath, sorry.Line - 1, ct);
+            var goalResult = await GetGoalAtAsync(filePath, sorry.Line, ct);
             if (goalResult.Success && goalResult.Goals.Count > 0)
             {
                 sb.AppendLine("**Goal State**:");
@@ -393,7 +393,14 @@ public class FileAnalysisService
         // which sits at index line-1. For line 5 it goes in at index 5 and becomes the sixth line.
         // The two-space indent is meant to keep it inside an indented `by` block so Lean prints
         // the goals at that point.
-        modifiedContent.Insert(line, $"  trace_state");
+        // A sorry tactic has closed its goal by the end of its line, and a term-mode sorry takes no
+        // tactic after it, so on a line with one, trace_state goes in front of that sorry instead.
+        var traced = Regex.Replace(content[line - 1], @"(^\s*(?:·\s*)?|\bby\s+)sorry\b", "$1trace_state; sorry");
+        traced = Regex.Replace(traced, @":=\s*sorry\b", ":= by trace_state; sorry");
+        if (traced == content[line - 1])
+            modifiedContent.Insert(line, $"  trace_state");
+        else
+            modifiedContent[line - 1] = traced;
 
         // Write to temp file
         var tempFile = Path.Combine(Path.GetDirectoryName(filePath)!, $"_goal_check_{Guid.NewGuid():N}.lean");
@@ -1111,9 +1118,12 @@ open Lean Meta in
         var content = await File.ReadAllLinesAsync(filePath, ct);
         if (line < 1 || line > content.Length)
             return new FillSorryResult(false, null, new List<TacticAttempt>(), null, $"Line {line} out of range (file has {content.Length} lines)");
+        // The unchanged file would compile, and the first tactic would seem to have filled it.
+        if (!content[line - 1].Contains("sorry"))
+            return new FillSorryResult(false, null, new List<TacticAttempt>(), null, $"Line {line} holds no sorry");
 
         // Get goal state first
-        var goalState = await GetGoalAtAsync(filePath, line - 1, ct);
+        var goalState = await GetGoalAtAsync(filePath, line, ct);
 
         // Ordered by likelihood of success on competition problems
         // Modern Mathlib: simp_all can finish trivial goals, so it's listed first
@@ -1230,6 +1240,10 @@ example : {goal} := by
         {
             await File.WriteAllTextAsync(tempFile, testCode, ct);
             var (success, output) = await RunLakeEnvLeanAsync(tempFile, projectPath, ct);
+
+            // A run that failed without any Lean error (a timeout, or lake not started) shows no goal.
+            if (!success && !output.Contains("error:"))
+                return new RefineGoalResult(false, false, new List<GoalInfo>(), output);
             
             // Check if tactic failed
             if (output.Contains("unknown tactic", StringComparison.OrdinalIgnoreCase) ||
@@ -1360,7 +1374,7 @@ example : {goal} := by
         try
         {
             await File.WriteAllTextAsync(tempFile, testCode, ct);
-            var (_, output) = await RunLakeEnvLeanAsync(tempFile, projectPath, ct);
+            var (ran, output) = await RunLakeEnvLeanAsync(tempFile, projectPath, ct);
             
             // Parse simp trace output
             var steps = new List<SimpStep>();
@@ -1394,8 +1408,9 @@ example : {goal} := by
                     finalResult = "⊢ " + goalRemainingMatch.Groups[1].Value.Trim();
             }
             
-            // Success means no "error" anywhere in the output, in any case.
-            var isSuccess = !output.Contains("error", StringComparison.OrdinalIgnoreCase);
+            // Success means a run that ended cleanly, with no "error" anywhere in the output, in
+            // any case.
+            var isSuccess = ran && !output.Contains("error", StringComparison.OrdinalIgnoreCase);
             var errorMessage = isSuccess 
                 ? null
                 : "Simp failed to close the goal";
@@ -1445,9 +1460,13 @@ example : {goal} := by
             // Use configurable timeout (default 180s, configurable via LEAN_ANALYSIS_TIMEOUT_SECONDS)
             using var timeoutCts = new CancellationTokenSource(_analysisTimeout);
             using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(ct, timeoutCts.Token);
+            // A cancelled or timed-out run stops the child too; both streams are read at once, so
+            // neither pipe fills while the other is awaited.
+            using var stopChild = linkedCts.Token.Register(() => { try { process.Kill(entireProcessTree: true); } catch { } });
 
-            var stdout = await process.StandardOutput.ReadToEndAsync(linkedCts.Token);
+            var stdoutTask = process.StandardOutput.ReadToEndAsync(linkedCts.Token);
             var stderr = await process.StandardError.ReadToEndAsync(linkedCts.Token);
+            var stdout = await stdoutTask;
             await process.WaitForExitAsync(linkedCts.Token);
 
             var output = stdout + "\n" + stderr;
@@ -1533,8 +1552,13 @@ example : {goal} := by
                     // LEAN_ANALYSIS_TIMEOUT_SECONDS.
                     using var timeoutCts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
                     using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(ct, timeoutCts.Token);
+                    // As in the other runs: the child stops with the run, and stderr is drained
+                    // so that it cannot fill and block the child.
+                    using var stopChild = linkedCts.Token.Register(() => { try { process.Kill(entireProcessTree: true); } catch { } });
+                    var stderrTask = process.StandardError.ReadToEndAsync(linkedCts.Token);
 
                     var stdout = await process.StandardOutput.ReadToEndAsync(linkedCts.Token);
+                    await stderrTask;
                     await process.WaitForExitAsync(linkedCts.Token);
 
                     // Lake --deps outputs each dependency on its own line (not space-separated)
@@ -1592,13 +1616,22 @@ example : {goal} := by
         if (string.IsNullOrEmpty(theoremName))
         {
             // Auto-detect theorems
+            var namespaces = new Stack<string>();
             foreach (var line in await File.ReadAllLinesAsync(filePath, ct))
             {
+                // Each theorem is audited by its full name, which still holds after its namespace
+                // is closed. Sections and mutual blocks add no prefix; `end` closes the latest.
+                var scope = Regex.Match(line, @"^\s*(?:namespace\s+(\S+)|(?:noncomputable\s+)?section\b|mutual\b|end\b)");
+                if (scope.Success && scope.Value.TrimStart() == "end")
+                    namespaces.TryPop(out _);
+                else if (scope.Success)
+                    namespaces.Push(scope.Groups[1].Value);
+
                 // Only theorem and lemma names are audited. Names may include primes, such as
-                // foo'.
-                var match = Regex.Match(line, @"^\s*(theorem|lemma)\s+([a-zA-Z_][a-zA-Z0-9_']*)");
+                // foo', and dots, such as Nat.foo.
+                var match = Regex.Match(line, @"^\s*(theorem|lemma)\s+([a-zA-Z_][a-zA-Z0-9_'.]*)");
                 if (match.Success)
-                    theorems.Add(match.Groups[2].Value);
+                    theorems.Add(string.Join(".", namespaces.Reverse().Where(n => n != "").Append(match.Groups[2].Value)));
             }
             
             if (theorems.Count == 0)
@@ -1632,16 +1665,20 @@ example : {goal} := by
             
             // Use lake env lean if we have a project, otherwise lean directly
             string output;
+            bool ran;
             if (projectPath != null)
             {
-                var (_, res) = await RunLakeEnvLeanAsync(tempFile, projectPath, ct);
-                output = res;
+                (ran, output) = await RunLakeEnvLeanAsync(tempFile, projectPath, ct);
             }
             else
             {
-                var (_, res) = await RunLeanAsync(tempFile, ct);
-                output = res;
+                (ran, output) = await RunLeanAsync(tempFile, ct);
             }
+
+            // A run that failed without any Lean error (a timeout, or Lean or lake not started)
+            // audited nothing.
+            if (!ran && !output.Contains("error:"))
+                return new AxiomAuditResult(false, new List<AxiomInfo>(), new List<AxiomInfo>(), new List<string>(), theoremName, output);
 
             // Parse #print axioms output
             // Format: 'theorem_name' depends on axioms: [axiom1, axiom2, ...]
@@ -2104,9 +2141,13 @@ example : " + goalType + @" := by
             // Use configurable timeout (default 180s, configurable via LEAN_ANALYSIS_TIMEOUT_SECONDS)
             using var timeoutCts = new CancellationTokenSource(_analysisTimeout);
             using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(ct, timeoutCts.Token);
+            // A cancelled or timed-out run stops the child too; both streams are read at once, so
+            // neither pipe fills while the other is awaited.
+            using var stopChild = linkedCts.Token.Register(() => { try { process.Kill(entireProcessTree: true); } catch { } });
 
-            var stdout = await process.StandardOutput.ReadToEndAsync(linkedCts.Token);
+            var stdoutTask = process.StandardOutput.ReadToEndAsync(linkedCts.Token);
             var stderr = await process.StandardError.ReadToEndAsync(linkedCts.Token);
+            var stdout = await stdoutTask;
             await process.WaitForExitAsync(linkedCts.Token);
 
             // Stderr is appended only when non-empty, so diagnostics on either stream are parsed
@@ -2152,9 +2193,13 @@ example : " + goalType + @" := by
             // Use configurable timeout (default 180s, configurable via LEAN_ANALYSIS_TIMEOUT_SECONDS)
             using var timeoutCts = new CancellationTokenSource(_analysisTimeout);
             using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(ct, timeoutCts.Token);
+            // A cancelled or timed-out run stops the child too; both streams are read at once, so
+            // neither pipe fills while the other is awaited.
+            using var stopChild = linkedCts.Token.Register(() => { try { process.Kill(entireProcessTree: true); } catch { } });
 
-            var stdout = await process.StandardOutput.ReadToEndAsync(linkedCts.Token);
+            var stdoutTask = process.StandardOutput.ReadToEndAsync(linkedCts.Token);
             var stderr = await process.StandardError.ReadToEndAsync(linkedCts.Token);
+            var stdout = await stdoutTask;
             await process.WaitForExitAsync(linkedCts.Token);
 
             var output = string.IsNullOrEmpty(stderr) ? stdout : stdout + "\n" + stderr;

@@ -223,6 +223,8 @@ public class MathlibService
             return (false, "Lean is not installed. Please install Lean 4 first.");
         }
         
+        // A trailing separator would leave the name empty and make the project folder its own parent.
+        projectPath = Path.TrimEndingDirectorySeparator(projectPath);
         // An explicit projectName is passed to `lake new`, so it can differ from the last segment
         // of projectPath.
         projectName ??= Path.GetFileName(projectPath) ?? "MathProject";
@@ -475,9 +477,11 @@ Use the `lean_mathlib` tool with action='status' to see your current setup.");
             
             try
             {
-                // Find lakefile.lean or lakefile.toml in all subdirectories
-                var lakeFiles = Directory.GetFiles(root, "lakefile.lean", SearchOption.AllDirectories)
-                    .Concat(Directory.GetFiles(root, "lakefile.toml", SearchOption.AllDirectories))
+                // Find lakefile.lean or lakefile.toml in all subdirectories. Folders that cannot be
+                // read are skipped, so they do not cost the rest of the root; hidden ones are searched.
+                var options = new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 };
+                var lakeFiles = Directory.GetFiles(root, "lakefile.lean", options)
+                    .Concat(Directory.GetFiles(root, "lakefile.toml", options))
                     .Take(50); // Limit results
                 
                 foreach (var lakeFile in lakeFiles)
@@ -636,6 +640,12 @@ Use the `lean_mathlib` tool with action='status' to see your current setup.");
                     ```
                     """;
                 return (false, guidance);
+            }
+            catch (OperationCanceledException)
+            {
+                // The caller cancelled: the child is stopped as well, then the outer catch answers.
+                try { process.Kill(entireProcessTree: true); } catch { }
+                throw;
             }
         }
         catch (Exception ex)

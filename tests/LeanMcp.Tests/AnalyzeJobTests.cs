@@ -18,6 +18,9 @@ public class AnalyzeJobTests
     {
         var main = await AnalyzeAsync("check_file", new { path = Main });
         var broken = await AnalyzeAsync("check_file", new { path = ProjectFile("Broken.lean") });
+        var slow = Path.Combine(Root, "Slow.lean");
+        File.WriteAllText(slow, SlowCode);
+        var timedOut = Json(await (await ToolsTimingOutAsync()).DispatchAnalyzeAsync("check_file", Params(new { path = slow })));
 
         Assert.True(main.GetProperty("Success").GetBoolean());
         Assert.Equal(2, main.GetProperty("Warnings").GetArrayLength());
@@ -27,6 +30,8 @@ public class AnalyzeJobTests
         var error = Assert.Single(broken.GetProperty("Errors").EnumerateArray());
         Assert.Equal((2, 2, "omega: tactic failed"),
             (error.GetProperty("Line").GetInt32(), error.GetProperty("Column").GetInt32(), error.GetProperty("Message").GetString()));
+        Assert.False(timedOut.GetProperty("Success").GetBoolean());
+        Assert.True(Stops(slow));
     }
 
     [Fact]
@@ -52,14 +57,20 @@ public class AnalyzeJobTests
     }
 
     [Fact]
-    public async Task GoalAt_GivesTheGoalAndHypothesesAfterTheLine()
+    public async Task GoalAt_GivesTheGoalAndHypothesesAfterTheLine_OrBeforeItsSorry()
     {
         var goal = await AnalyzeAsync("goal_at", new { path = Main, line = 13 });
+        var atSorry = await AnalyzeAsync("goal_at", new { path = Main, line = 14 });
+        var term = Path.Combine(Root, "Term.lean");
+        File.WriteAllText(term, "theorem z (n : Nat) : 0 + n = n := sorry\n");
+        var atTermSorry = await AnalyzeAsync("goal_at", new { path = term, line = 1 });
 
         Assert.True(goal.GetProperty("Success").GetBoolean());
         Assert.Equal("xs ++ [] = xs", goal.GetProperty("Goals")[0].GetProperty("Type").GetString());
         Assert.Contains(("xs", "List Nat"), goal.GetProperty("Hypotheses").EnumerateArray()
             .Select(h => (h.GetProperty("Name").GetString(), h.GetProperty("Type").GetString())));
+        Assert.Equal("xs ++ [] = xs", atSorry.GetProperty("Goals")[0].GetProperty("Type").GetString());
+        Assert.Equal("0 + n = n", atTermSorry.GetProperty("Goals")[0].GetProperty("Type").GetString());
     }
 
     [Fact]
@@ -115,12 +126,15 @@ public class AnalyzeJobTests
         var open = Json(await tools.DispatchAnalyzeAsync("refine_goal", Params(new { goal = "∀ n : Nat, n + 0 = n", tactic = "intro k" })));
         var done = Json(await tools.DispatchAnalyzeAsync("refine_goal", Params(new { goal = "2 + 2 = 4", tactic = "norm_num" })));
         var failed = Json(await tools.DispatchAnalyzeAsync("refine_goal", Params(new { goal = "2 + 2 = 5", tactic = "induction" })));
+        var timedOut = Json(await (await ToolsTimingOutAsync()).DispatchAnalyzeAsync("refine_goal", Params(new { goal = "2 + 2 = 4", tactic = "norm_num" })));
 
         Assert.False(open.GetProperty("IsComplete").GetBoolean());
         Assert.Equal("k + 0 = k", open.GetProperty("NewGoals")[0].GetProperty("Type").GetString());
         Assert.True(done.GetProperty("IsComplete").GetBoolean());
         Assert.False(failed.GetProperty("Success").GetBoolean());
         Assert.Equal("induction: tactic failed", failed.GetProperty("ErrorMessage").GetString());
+        Assert.False(timedOut.GetProperty("Success").GetBoolean());
+        Assert.StartsWith("Analysis timed out", timedOut.GetProperty("ErrorMessage").GetString());
     }
 
     [Fact]
@@ -168,6 +182,11 @@ public class AnalyzeJobTests
     {
         var all = await AnalyzeAsync("audit_axioms", new { path = Main });
         var one = await AnalyzeAsync("audit_axioms", new { path = Main, theorem = "swap" });
+        var spaced = Path.Combine(Root, "Spaced.lean");
+        File.WriteAllText(spaced, "namespace Demo\n\ntheorem inner (n : Nat) : n + 0 = n := by\n  sorry\n\nend Demo\n\n" +
+            "theorem Demo.outer (n : Nat) : n + 0 = n := Demo.inner n\n");
+        var namespaced = await AnalyzeAsync("audit_axioms", new { path = spaced });
+        var timedOut = Json(await (await ToolsTimingOutAsync()).DispatchAnalyzeAsync("audit_axioms", Params(new { path = Main })));
 
         Assert.Equal("t, swap, em', app", all.GetProperty("TheoremName").GetString());
         Assert.Equal("sorryAx", Assert.Single(all.GetProperty("StandardAxioms").EnumerateArray()).GetProperty("Name").GetString());
@@ -176,6 +195,8 @@ public class AnalyzeJobTests
         Assert.Contains("sorryAx - proof contains sorry!", all.GetProperty("DangerousAxioms").EnumerateArray().Select(a => a.GetString()));
         Assert.Empty(one.GetProperty("StandardAxioms").EnumerateArray());
         Assert.Empty(one.GetProperty("CustomAxioms").EnumerateArray());
+        Assert.Equal("Demo.inner, Demo.outer", namespaced.GetProperty("TheoremName").GetString());
+        Assert.False(timedOut.GetProperty("Success").GetBoolean());
     }
 
     [Fact]

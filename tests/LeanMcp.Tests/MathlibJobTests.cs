@@ -73,10 +73,18 @@ public class MathlibJobTests
             Params(new { code = "theorem s (x y : Nat) : x + y = y + x := Nat.add_comm x y\n#check @s" })));
         var bad = Json(await tools.DispatchMathlibAsync("run",
             Params(new { code = "example : 2 + 2 = 5 := by\n  decide", imports = new[] { "Mathlib.Tactic" } })));
+        using var cancel = new CancellationTokenSource();
+        var running = tools.DispatchMathlibAsync("run", Params(new { code = SlowCode }), cancel.Token);
+        // Cancelled half a second after Lean started, when it has read the file and is busy with it.
+        SpinWait.SpinUntil(() => IsRunning("_mcp_temp_"), TimeSpan.FromSeconds(10));
+        cancel.CancelAfter(TimeSpan.FromMilliseconds(500));
+        var cancelled = Json(await running);
 
         Assert.True(good.GetProperty("IsSuccess").GetBoolean());
         Assert.Equal("s : ∀ (x y : Nat), x + y = y + x", good.GetProperty("Output").GetString());
         Assert.False(bad.GetProperty("IsSuccess").GetBoolean());
         Assert.EndsWith(":4:2: error: decide: tactic failed", bad.GetProperty("Output").GetString());
+        Assert.False(cancelled.GetProperty("IsSuccess").GetBoolean());
+        Assert.True(Stops("_mcp_temp_"));
     }
 }

@@ -105,6 +105,37 @@ internal static class TestEnvironment
         return tools;
     }
 
+    /// <summary>
+    /// Tools on the demo project whose every Lean run times out: a time limit of 0 seconds.
+    /// </summary>
+    public static async Task<LeanTools> ToolsTimingOutAsync()
+    {
+        Environment.SetEnvironmentVariable("LEAN_ANALYSIS_TIMEOUT_SECONDS", "0");
+        try { return await ToolsOnDemoAsync(); }
+        finally { Environment.SetEnvironmentVariable("LEAN_ANALYSIS_TIMEOUT_SECONDS", null); }
+    }
+
+    /// <summary>
+    /// Lean code that keeps the Lean stand-in busy for some seconds.
+    /// </summary>
+    public static string SlowCode { get; } = string.Concat(Enumerable.Range(0, 8000)
+        .Select(i => $"theorem s{i} (a b : Nat) : a * b = b * a := by ring\n"));
+
+    /// <summary>
+    /// True while a process runs whose command line holds the text.
+    /// </summary>
+    public static bool IsRunning(string commandLineText) => Directory.GetDirectories("/proc").Any(process =>
+    {
+        try { return File.ReadAllText(Path.Combine(process, "cmdline")).Contains(commandLineText); }
+        catch (IOException) { return false; }
+    });
+
+    /// <summary>
+    /// True when no process whose command line holds the text is left within a second.
+    /// </summary>
+    public static bool Stops(string commandLineText) =>
+        SpinWait.SpinUntil(() => !IsRunning(commandLineText), TimeSpan.FromSeconds(1));
+
     public static IFingerprintService Fingerprint { get; } = new LinuxFingerprintService(NullLogger<LinuxFingerprintService>.Instance);
 
     public static LicenseService CreateLicenseService(FakeKeygenHandler handler) => new(
