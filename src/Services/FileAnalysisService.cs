@@ -414,13 +414,11 @@ public class FileAnalysisService
 
             if (projectRoot != null)
             {
-                var (_, result) = await RunLakeEnvLeanAsync(tempFile, projectRoot, ct);
-                output = result;
+                (_, output) = await RunLakeEnvLeanAsync(tempFile, projectRoot, ct);
             }
             else
             {
-                var (_, result) = await RunLeanAsync(tempFile, ct);
-                output = result;
+                (_, output) = await RunLeanAsync(tempFile, ct);
             }
 
             // Parse trace output
@@ -646,7 +644,7 @@ import Mathlib.Data.Finset.Card
         try
         {
             await File.WriteAllTextAsync(tempFile, searchCode, ct);
-            var (success, output) = await RunLakeEnvLeanAsync(tempFile, projectPath, ct);
+            var (_, output) = await RunLakeEnvLeanAsync(tempFile, projectPath, ct);
             
             // Check if the lemma was found (no error means it exists)
             if (!output.Contains("error", StringComparison.OrdinalIgnoreCase))
@@ -692,7 +690,7 @@ import Mathlib.Data.Finset.Card
 #check @{variant}
 ";
                     await File.WriteAllTextAsync(tempFile, variantCode, ct);
-                    var (vSuccess, vOutput) = await RunLakeEnvLeanAsync(tempFile, projectPath, ct);
+                    var (_, vOutput) = await RunLakeEnvLeanAsync(tempFile, projectPath, ct);
                     // Variants must also avoid the word "unknown", which is a stricter test than
                     // the first check.
                     if (!vOutput.Contains("error", StringComparison.OrdinalIgnoreCase) && 
