@@ -729,7 +729,7 @@ import Mathlib.Data.Finset.Card
 #check @{cleanPattern}
 ";
                 await File.WriteAllTextAsync(tempFile, suggestCode, ct);
-                var (_, result2) = await RunLakeEnvLeanAsync(tempFile, projectPath, ct);
+                var (_, suggestOutput) = await RunLakeEnvLeanAsync(tempFile, projectPath, ct);
                 
                 // Look for suggestions in the output - try multiple patterns
                 var suggestPatterns = new[]
@@ -741,7 +741,7 @@ import Mathlib.Data.Finset.Card
                 
                 foreach (var pat in suggestPatterns)
                 {
-                    var suggestions = Regex.Matches(result2, pat, RegexOptions.IgnoreCase);
+                    var suggestions = Regex.Matches(suggestOutput, pat, RegexOptions.IgnoreCase);
                     foreach (Match sug in suggestions)
                     {
                         // Trailing punctuation picked up from the message is trimmed, so
