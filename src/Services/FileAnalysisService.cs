@@ -1935,7 +1935,7 @@ example : " + goalType + @" := by
         }
         
         // Natural number lemmas
-        if (goalLower.Contains("nat") || System.Text.RegularExpressions.Regex.IsMatch(goalLower, @"[nm]\s*[+\-*/]\s*[nm0-9]"))
+        if (goalLower.Contains("nat") || Regex.IsMatch(goalLower, @"[nm]\s*[+\-*/]\s*[nm0-9]"))
         {
             if (goalLower.Contains("+") && goalLower.Contains("0"))
             {
